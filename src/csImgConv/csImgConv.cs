@@ -53,7 +53,9 @@ namespace csImgConv
 
                     Int32 icol = bmpData.Width;
                     Int32 irow = bmpData.Height;
-                    Int32 iline = Math.Abs(bmpData.Stride);
+                    // DIB行字节数，4字节对齐
+                    Int32 iline = (icol * Image.GetPixelFormatSize(bmp.PixelFormat) + 31) / 32 * 4;
+                    Int32 istride = Math.Abs(bmpData.Stride);
                     IntPtr pptr = bmpData.Scan0;
                     bmpSize = iline * irow;
 
@@ -96,11 +98,11 @@ namespace csImgConv
                         {
                             Byte* tempsrc = pcolor;
                             Byte* tempdest = pbits - iline;
-                            for (Int32 iby = 0; iby < iline; ++iby)
+                            for (Int32 iby = 0; iby < Math.Min(iline, istride); ++iby)
                             {
                                 *tempdest++ = *tempsrc++;
                             }
-                            pcolor += iline;
+                            pcolor += istride;
                             pbits -= iline;
                         }
                     }
@@ -167,10 +169,22 @@ namespace csImgConv
                 using (Bitmap bmp = new Bitmap(
                     bmpWidth,
                     bmpHight,
-                    stride,
-                    PixelFormat.Format24bppRgb,
-                    in_BmpData))
+                    PixelFormat.Format24bppRgb))
                 {
+                    //------------------------------------
+                    // 将in_BmpData逐行拷贝到bitmap。
+                    //------------------------------------
+                    BitmapData bmpData = bmp.LockBits(new Rectangle(
+                        0, 0, bmpWidth, bmpHight),
+                        ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                    Byte[] line = new Byte[stride];
+                    for (Int32 irow = 0; irow < bmpHight; ++irow)
+                    {
+                        Marshal.Copy(in_BmpData + irow * stride, line, 0, stride);
+                        Marshal.Copy(line, 0, bmpData.Scan0 + irow * bmpData.Stride, stride);
+                    }
+                    bmp.UnlockBits(bmpData);
+
                     //------------------------------------
                     // 旋转180度并左右翻转。
                     // bitmap数据是逆行数据。
