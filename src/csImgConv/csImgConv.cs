@@ -42,75 +42,76 @@ namespace csImgConv
                     //----------------------------------------
                     // 构成bitmap。
                     //----------------------------------------
-                    Bitmap bmp = new Bitmap(buf);
-
-                    //------------------------------------
-                    // 读取bitmap数据。
-                    //------------------------------------
-                    BitmapData bmpData = bmp.LockBits(new Rectangle(
-                        0, 0, bmp.Width, bmp.Height),
-                        ImageLockMode.ReadWrite, bmp.PixelFormat);
-
-                    Int32 icol = bmpData.Width;
-                    Int32 irow = bmpData.Height;
-                    // DIB行字节数，4字节对齐
-                    Int32 iline = (icol * Image.GetPixelFormatSize(bmp.PixelFormat) + 31) / 32 * 4;
-                    Int32 istride = Math.Abs(bmpData.Stride);
-                    IntPtr pptr = bmpData.Scan0;
-                    bmpSize = iline * irow;
-
-                    ColorPalette pal = bmp.Palette;
-                    Int32 numPal = pal.Entries.Length;
-
-                    Byte* pcolor = (Byte*)pptr.ToPointer();
-                    Byte* pbits = (Byte*)out_BmpData.ToPointer();
-
-                    //------------------------------------
-                    // 将 颜色表 转换到 bitmap数据, 
-                    // 如果有颜色表的话。
-                    //------------------------------------
-                    if (numPal > 0)
+                    using (Bitmap bmp = new Bitmap(buf))
                     {
-                        for (Int32 i = 0; i < numPal; ++i)
-                        {
-                            Color pc = pal.Entries[i];
-                            
-                            // B
-                            *pbits++ = pc.B;
-                            // G
-                            *pbits++ = pc.G;
-                            // R
-                            *pbits++ = pc.R;
-                            // A
-                            *pbits++ = pc.A;
-                        }
-                        palSize = numPal * 4;
-                    }
+                        //------------------------------------
+                        // 读取bitmap数据。
+                        //------------------------------------
+                        BitmapData bmpData = bmp.LockBits(new Rectangle(
+                            0, 0, bmp.Width, bmp.Height),
+                            ImageLockMode.ReadWrite, bmp.PixelFormat);
 
-                    //------------------------------------
-                    // 将bitmap数据转换成逆行数据。
-                    // bitmap=正行数据
-                    //------------------------------------
-                    pbits += bmpSize;
-                    if (bmpSize > 0)
-                    {
-                        for (Int32 irowIndex = 0; irowIndex < irow; ++irowIndex)
+                        Int32 icol = bmpData.Width;
+                        Int32 irow = bmpData.Height;
+                        // DIB行字节数，4字节对齐
+                        Int32 iline = (icol * Image.GetPixelFormatSize(bmp.PixelFormat) + 31) / 32 * 4;
+                        Int32 istride = Math.Abs(bmpData.Stride);
+                        IntPtr pptr = bmpData.Scan0;
+                        bmpSize = iline * irow;
+
+                        ColorPalette pal = bmp.Palette;
+                        Int32 numPal = pal.Entries.Length;
+
+                        Byte* pcolor = (Byte*)pptr.ToPointer();
+                        Byte* pbits = (Byte*)out_BmpData.ToPointer();
+
+                        //------------------------------------
+                        // 将 颜色表 转换到 bitmap数据, 
+                        // 如果有颜色表的话。
+                        //------------------------------------
+                        if (numPal > 0)
                         {
-                            Byte* tempsrc = pcolor;
-                            Byte* tempdest = pbits - iline;
-                            for (Int32 iby = 0; iby < Math.Min(iline, istride); ++iby)
+                            for (Int32 i = 0; i < numPal; ++i)
                             {
-                                *tempdest++ = *tempsrc++;
+                                Color pc = pal.Entries[i];
+                            
+                                // B
+                                *pbits++ = pc.B;
+                                // G
+                                *pbits++ = pc.G;
+                                // R
+                                *pbits++ = pc.R;
+                                // A
+                                *pbits++ = pc.A;
                             }
-                            pcolor += istride;
-                            pbits -= iline;
+                            palSize = numPal * 4;
                         }
-                    }
 
-                    //------------------------------------
-                    // 解除bitmap数据操作。
-                    //------------------------------------
-                    bmp.UnlockBits(bmpData);
+                        //------------------------------------
+                        // 将bitmap数据转换成逆行数据。
+                        // bitmap=正行数据
+                        //------------------------------------
+                        pbits += bmpSize;
+                        if (bmpSize > 0)
+                        {
+                            for (Int32 irowIndex = 0; irowIndex < irow; ++irowIndex)
+                            {
+                                Byte* tempsrc = pcolor;
+                                Byte* tempdest = pbits - iline;
+                                for (Int32 iby = 0; iby < Math.Min(iline, istride); ++iby)
+                                {
+                                    *tempdest++ = *tempsrc++;
+                                }
+                                pcolor += istride;
+                                pbits -= iline;
+                            }
+                        }
+
+                        //------------------------------------
+                        // 解除bitmap数据操作。
+                        //------------------------------------
+                        bmp.UnlockBits(bmpData);
+                    }
                 }
 
                 //------------------------------------
