@@ -44,13 +44,22 @@ namespace ImgConvExample
         {
             // 过短的文件补零到两个头的长度，由 Bitmap2Jpeg 判定。
             Array.Resize(ref bmpFile, Math.Max(bmpFile.Length, 54));
+            // Bitmap2Jpeg 不知数据长度：24 位行超出文件时不调用，按失败返回。
+            Int32 offset = BitConverter.ToInt32(bmpFile, 10);
+            Int64 dibEnd = offset
+                + (BitConverter.ToInt32(bmpFile, 18) * 3L + 3 & ~3L) * BitConverter.ToInt32(bmpFile, 22);
+            if (offset < 0 || dibEnd > bmpFile.Length)
+            {
+                jpeg = new Byte[0];
+                return -1;
+            }
             IntPtr file = Marshal.AllocHGlobal(bmpFile.Length);
             IntPtr outBuf = Marshal.AllocHGlobal(2 * bmpFile.Length + 65536);
             try
             {
                 Marshal.Copy(bmpFile, 0, file, bmpFile.Length);
                 Int32 size = ImgConv.Bitmap2Jpeg(
-                    file + 14, file + BitConverter.ToInt32(bmpFile, 10), (IntPtr)quality, outBuf);
+                    file + 14, file + offset, (IntPtr)quality, outBuf);
                 jpeg = new Byte[Math.Max(size, 0)];
                 Marshal.Copy(outBuf, jpeg, 0, jpeg.Length);
                 return size;

@@ -141,6 +141,16 @@ namespace csImgConv.Tests
             Byte[] unused;
             Assert.Equal(-1, ToJpeg(32, 75, out unused));
             Assert.Equal(-1, ToBitmap(new Byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, out unused));
+
+            // 示例：13×16 的 24 位 BMP 缺少行数据，按失败退出，不写输出。
+            Byte[] bmpFile = new Byte[54];
+            bmpFile[0] = (Byte)'B'; bmpFile[1] = (Byte)'M'; bmpFile[10] = 54; bmpFile[14] = 40;
+            bmpFile[18] = 13; bmpFile[22] = 16; bmpFile[26] = 1; bmpFile[28] = 24;
+            String bmpPath = Path.GetTempFileName() + ".bmp";
+            File.WriteAllBytes(bmpPath, bmpFile);
+            Assert.Equal(1, ImgConvExample.Program.Main(new[] { bmpPath, bmpPath + ".jpg" }));
+            Assert.False(File.Exists(bmpPath + ".jpg"));
+            File.Delete(bmpPath);
         }
     }
 }
