@@ -151,7 +151,7 @@ namespace csImgConv
                 Int16[] bitConf = new Int16[8];
                 Marshal.Copy(in_BmpHead, bitConf, 0, 8);
                 Int32 bmpWidth = imgConf[1];
-                Int32 bmpHight = imgConf[2];
+                Int32 bmpHeight = imgConf[2];
 
                 // 4字节对齐
                 Int32 stride = bmpWidth * 3 + 3 & ~3;
@@ -169,17 +169,17 @@ namespace csImgConv
                 //----------------------------------------
                 using (Bitmap bmp = new Bitmap(
                     bmpWidth,
-                    bmpHight,
+                    bmpHeight,
                     PixelFormat.Format24bppRgb))
                 {
                     //------------------------------------
                     // 将in_BmpData逐行拷贝到bitmap。
                     //------------------------------------
                     BitmapData bmpData = bmp.LockBits(new Rectangle(
-                        0, 0, bmpWidth, bmpHight),
+                        0, 0, bmpWidth, bmpHeight),
                         ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                     Byte[] line = new Byte[stride];
-                    for (Int32 irow = 0; irow < bmpHight; ++irow)
+                    for (Int32 irow = 0; irow < bmpHeight; ++irow)
                     {
                         Marshal.Copy(in_BmpData + irow * stride, line, 0, stride);
                         Marshal.Copy(line, 0, bmpData.Scan0 + irow * bmpData.Stride, stride);
